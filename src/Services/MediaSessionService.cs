@@ -1177,7 +1177,8 @@ public sealed class MediaSessionService : IDisposable
                 controls.IsPlaybackPositionEnabled,
                 controls.IsRepeatEnabled || hasPlayerRemoteData,
                 controls.IsShuffleEnabled || hasPlayerRemoteData,
-                controls.IsPlaybackRateEnabled && !supportsTargetedAppCommands));
+                controls.IsPlaybackRateEnabled && !supportsTargetedAppCommands),
+            null);
     }
 
     private async Task<MediaSessionSnapshot> CreateTransportFallbackSnapshotAsync(

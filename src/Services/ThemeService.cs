@@ -52,7 +52,7 @@ public sealed class ThemeService : ObservableObject, IDisposable
 	}
 
 	/// <summary>
-	/// System follows the registry flag: true gives Light, false gives Dark.
+	/// Auto follows the registry flag: true gives Light, false gives Dark.
 	/// </summary>
 	public static EffectiveTheme ResolveEffectiveTheme(AppTheme selectedTheme, bool systemAppLightTheme) => selectedTheme switch
 	{
@@ -84,7 +84,7 @@ public sealed class ThemeService : ObservableObject, IDisposable
 	private void OnUserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
 	{
 		// Explicit Light or Dark choices ignore system changes.
-		if (SelectedTheme != AppTheme.System)
+		if (SelectedTheme != AppTheme.Auto)
 			return;
 
 		// The event may arrive off the UI thread, so resources are swapped on the dispatcher.

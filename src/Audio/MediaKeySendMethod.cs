@@ -1,0 +1,10 @@
+namespace zensaRix.Audio;
+
+public enum MediaKeySendMethod
+{
+    SendInputThenKeybdEvent,
+    AppCommand,
+    SendInput,
+    SendInputScanCode,
+    KeybdEvent
+}
