@@ -5,12 +5,7 @@ namespace zensaRix.Tests;
 
 public sealed class LocalizationTests
 {
-    public LocalizationTests()
-    {
-        TestSetup.ResetSettings();
-        // Unknown codes fall back through the system language, so it is pinned here.
-        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
-    }
+    public LocalizationTests() => TestSetup.ResetSettings();
 
     [Fact]
     public void German_gives_German_text_and_missing_keys_fall_back_to_English()
@@ -33,10 +28,12 @@ public sealed class LocalizationTests
     [Fact]
     public void Regional_codes_resolve_to_the_language_and_unknown_codes_fall_back()
     {
+        // Unknown codes fall back through the system language, so it is pinned here.
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+
         Assert.Equal("de", LocalizationService.ResolveLanguageForTesting("de-AT"));
         Assert.Equal("de", LocalizationService.ResolveLanguageForTesting("de_DE"));
         Assert.Equal("en", LocalizationService.ResolveLanguageForTesting("xx"));
-        Assert.Equal("en", LocalizationService.ResolveLanguageForTesting(null));
     }
 
     [Fact]

@@ -36,9 +36,17 @@ public sealed class SmallRulesTests
         Assert.False(command.CanExecute(null));
         Assert.True(concurrent.CanExecute(null));
 
+        var enabledAgain = new TaskCompletionSource();
+        command.CanExecuteChanged += (_, _) =>
+        {
+            if (command.CanExecute(null))
+            {
+                enabledAgain.TrySetResult();
+            }
+        };
         running.SetException(new InvalidOperationException("player gone"));
-        await Task.Yield();
-        Assert.True(command.CanExecute(null));
+
+        await enabledAgain.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
     [Fact]
