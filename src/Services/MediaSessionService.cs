@@ -28,6 +28,7 @@ public sealed class MediaSessionService : IDisposable
     private readonly PlayerRemoteService _playerRemoteService;
     private readonly LocalizationService _localizationService;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private readonly SynchronizationContext _eventContext = SynchronizationContext.Current ?? new SynchronizationContext();
     private GlobalSystemMediaTransportControlsSessionManager? _manager;
     private GlobalSystemMediaTransportControlsSession? _observedSession;
     private IReadOnlyList<MediaSessionInfo> _sessions = Array.Empty<MediaSessionInfo>();
@@ -337,10 +338,14 @@ public sealed class MediaSessionService : IDisposable
                 }
 
                 // A GSMTC command that succeeds gets its optimistic state here and returns early,
-                // skipping the delayed refreshes below.
+                // skipping the delayed refreshes below. The status is read before the command,
+                // because the command's refresh may already show the player's new state.
+                var statusBeforeCommand = CurrentSnapshot.SessionId == session.SourceAppUserModelId
+                    ? CurrentSnapshot.PlaybackStatus
+                    : (GlobalSystemMediaTransportControlsSessionPlaybackStatus?)null;
                 if (await ExecuteGsmtcTransportAsync(commandName, key))
                 {
-                    ApplyOptimisticTransportCommand(session.SourceAppUserModelId, appDisplayName, key);
+                    ApplyOptimisticTransportCommand(session.SourceAppUserModelId, appDisplayName, key, statusBeforeCommand);
                 }
 
                 return;
@@ -688,14 +693,15 @@ public sealed class MediaSessionService : IDisposable
     private void ApplyOptimisticTransportCommand(
         string sessionId,
         string displayName,
-        MediaKey key)
+        MediaKey key,
+        GlobalSystemMediaTransportControlsSessionPlaybackStatus? statusBeforeCommand = null)
     {
         // The toggle is computed from the pending override first, so two quick presses flip twice
         // instead of both reading the same stale status.
         var currentStatus = TryGetPlaybackStatusOverride(sessionId, out var overriddenStatus)
             ? overriddenStatus
             : CurrentSnapshot.SessionId == sessionId
-                ? CurrentSnapshot.PlaybackStatus
+                ? statusBeforeCommand ?? CurrentSnapshot.PlaybackStatus
                 : GlobalSystemMediaTransportControlsSessionPlaybackStatus.Stopped;
         GlobalSystemMediaTransportControlsSessionPlaybackStatus? optimisticStatus = null;
         switch (key)
@@ -1941,18 +1947,24 @@ public sealed class MediaSessionService : IDisposable
 
     private void OnCurrentSessionChanged(GlobalSystemMediaTransportControlsSessionManager sender, CurrentSessionChangedEventArgs args)
     {
-        _ = RefreshAsync();
+        PostRefresh();
     }
 
     private void OnSessionsChanged(GlobalSystemMediaTransportControlsSessionManager sender, SessionsChangedEventArgs args)
     {
-        _ = RefreshAsync();
+        PostRefresh();
     }
 
     private void OnSessionChanged(GlobalSystemMediaTransportControlsSession sender, object args)
     {
-        _ = RefreshAsync();
+        PostRefresh();
     }
+
+    /// <summary>
+    /// Session events arrive on WinRT worker threads; their refresh is posted to the context the
+    /// service was created on, so it never runs beside a command that writes the overrides.
+    /// </summary>
+    private void PostRefresh() => _eventContext.Post(_ => _ = RefreshAsync(), null);
 
     private void OnLanguageChanged(object? sender, EventArgs e)
     {

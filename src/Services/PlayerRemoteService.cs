@@ -1155,8 +1155,8 @@ public sealed class PlayerRemoteService
                 return null;
             }
 
-            _cachedArtworkUrl = artworkPath;
             _cachedArtworkBytes = File.ReadAllBytes(artworkPath);
+            _cachedArtworkUrl = artworkPath;
             LogArtworkResolution($"Player remote artwork selected: {artworkPath}");
             return _cachedArtworkBytes;
         }

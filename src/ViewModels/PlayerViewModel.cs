@@ -851,6 +851,7 @@ public sealed class PlayerViewModel : ObservableObject
     private void OnLocalizedStringsChanged()
     {
         OnPropertyChanged(nameof(SelectedLanguage));
+        OnPropertyChanged(nameof(SourceDisplayName));
         OnPropertyChanged(nameof(TooltipText));
         OnPropertyChanged(nameof(StatusText));
         OnPropertyChanged(nameof(SeekToolTip));
