@@ -345,7 +345,7 @@ public sealed class PlayerRemoteService
                         connection,
                         normalizedSpeed,
                         "normal").ConfigureAwait(false);
-                    return new PlayerRemotePlaybackSpeedCommandResult(resetSucceeded, 1.0, resetSucceeded);
+                    return new PlayerRemotePlaybackSpeedCommandResult(resetSucceeded, PlaybackSpeedNormal, resetSucceeded);
                 }
 
                 // Detection runs once per instance and is cleared whenever the endpoint changes. A

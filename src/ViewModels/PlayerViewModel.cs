@@ -46,7 +46,7 @@ public sealed class PlayerViewModel : ObservableObject
     private ImageSource? _thumbnail;
     private double _positionSeconds;
     private double _volumePercent;
-    private double _playbackSpeed = 1.0;
+    private double _playbackSpeed = PlaybackSpeedNormal;
     private string? _localStatusKey;
     /// <summary>
     /// Always paired with _localStatusKey; it is empty whenever the key is null.
