@@ -1500,7 +1500,7 @@ public sealed class MediaSessionService : IDisposable
             await stream.ReadAsync(buffer, length, InputStreamOptions.None);
 
             using var reader = DataReader.FromBuffer(buffer);
-            var bytes = new byte[(int)buffer.Length];
+            var bytes = new byte[buffer.Length];
             reader.ReadBytes(bytes);
             return bytes;
         }
@@ -1941,8 +1941,7 @@ public sealed class MediaSessionService : IDisposable
         var clampedSpeed = Math.Clamp(speed, PlaybackSpeedMinimum, PlaybackSpeedMaximum);
         // Speed is clamped to 0.25 to 4.0 and then snapped to quarter steps. Example: 1.13 / 0.25
         // = 4.52, rounded to 5, gives 1.25; 9.0 first clamps to 4.0.
-        var steppedSpeed = Math.Round(clampedSpeed / PlaybackSpeedStep, MidpointRounding.AwayFromZero) * PlaybackSpeedStep;
-        return steppedSpeed;
+        return Math.Round(clampedSpeed / PlaybackSpeedStep, MidpointRounding.AwayFromZero) * PlaybackSpeedStep;
     }
 
     private void OnCurrentSessionChanged(GlobalSystemMediaTransportControlsSessionManager sender, CurrentSessionChangedEventArgs args)

@@ -530,8 +530,7 @@ public sealed class PlayerRemoteService
         // Snaps to multiples of 0.25 inside [0.25, 4.0]. Example: 0.33 rounds to 0.25, and 1.6
         // rounds to 1.5. Because of this, the stepped levels 0.33 and 0.67 can never be requested
         // exactly.
-        var normalized = Math.Round(clamped / PlaybackSpeedStep, MidpointRounding.AwayFromZero) * PlaybackSpeedStep;
-        return normalized;
+        return Math.Round(clamped / PlaybackSpeedStep, MidpointRounding.AwayFromZero) * PlaybackSpeedStep;
     }
 
     private async Task<RemoteConnection?> ConnectAsync()
@@ -1267,7 +1266,7 @@ public sealed class PlayerRemoteService
         }
 
         thumbnail.Seek(0);
-        // The size is at most MaxArtworkBytes (32 MiB), so it fits in uint and int.
+        // The size is at most MaxArtworkBytes (32 MiB), so it fits in uint.
         var size = (uint)thumbnail.Size;
         var buffer = new Windows.Storage.Streams.Buffer(size);
         await thumbnail.ReadAsync(buffer, size, InputStreamOptions.None);
@@ -1277,7 +1276,7 @@ public sealed class PlayerRemoteService
         }
 
         using var reader = DataReader.FromBuffer(buffer);
-        var bytes = new byte[(int)buffer.Length];
+        var bytes = new byte[buffer.Length];
         reader.ReadBytes(bytes);
         return bytes;
     }
