@@ -316,7 +316,7 @@ public sealed class MediaSessionService : IDisposable
             return;
         }
 
-        var usedActivationFallback = false;
+        var sent = false;
         var mode = TransportCommandMode;
         var appDisplayName = AppDisplayName(session.SourceAppUserModelId);
         switch (mode)
@@ -329,7 +329,7 @@ public sealed class MediaSessionService : IDisposable
                 if (shouldUseTargetedFallbackForGsmtc)
                 {
                     AppLog.Info($"GSMTC transport command {commandName} is unavailable for {session.SourceAppUserModelId}; using targeted app-command fallback.");
-                    usedActivationFallback = MediaKeyService.Send(
+                    sent = MediaKeyService.Send(
                         key,
                         MediaKeySendMethod.AppCommand,
                         session.SourceAppUserModelId,
@@ -351,7 +351,7 @@ public sealed class MediaSessionService : IDisposable
                 return;
             case TransportCommandMode.AppCommand:
                 AppLog.Info($"Sending {key} with app-command transport mode for {commandName} on {session.SourceAppUserModelId}.");
-                usedActivationFallback = MediaKeyService.Send(
+                sent = MediaKeyService.Send(
                     key,
                     MediaKeySendMethod.AppCommand,
                     session.SourceAppUserModelId,
@@ -359,19 +359,19 @@ public sealed class MediaSessionService : IDisposable
                 break;
             case TransportCommandMode.SendInputMediaKeys:
                 AppLog.Info($"Sending {key} with SendInput transport mode for {commandName} on {session.SourceAppUserModelId}.");
-                usedActivationFallback = MediaKeyService.Send(key, MediaKeySendMethod.SendInput);
+                sent = MediaKeyService.Send(key, MediaKeySendMethod.SendInput);
                 break;
             case TransportCommandMode.ScanCodeMediaKeys:
                 AppLog.Info($"Sending {key} with scancode media-key transport mode for {commandName} on {session.SourceAppUserModelId}.");
-                usedActivationFallback = MediaKeyService.Send(key, MediaKeySendMethod.SendInputScanCode);
+                sent = MediaKeyService.Send(key, MediaKeySendMethod.SendInputScanCode);
                 break;
             default:
                 AppLog.Info($"Sending {key} with legacy media-key transport mode for {commandName} on {session.SourceAppUserModelId}.");
-                usedActivationFallback = MediaKeyService.Send(key, MediaKeySendMethod.KeybdEvent);
+                sent = MediaKeyService.Send(key, MediaKeySendMethod.KeybdEvent);
                 break;
         }
 
-        if (usedActivationFallback)
+        if (sent)
         {
             ApplyOptimisticTransportCommand(
                 session.SourceAppUserModelId,
@@ -1596,12 +1596,12 @@ public sealed class MediaSessionService : IDisposable
         MediaSessionSnapshot snapshot,
         DateTimeOffset now)
     {
-        var incomingPaused = IsPlayerRemoteFallbackSnapshot(previous)
+        var incomingPlaying = IsPlayerRemoteFallbackSnapshot(previous)
             && snapshot.PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing
             && previous.PlaybackStatus is GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing
                 or GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused;
 
-        if (!incomingPaused || snapshot.Duration <= TimeSpan.Zero || previous.Duration <= TimeSpan.Zero)
+        if (!incomingPlaying || snapshot.Duration <= TimeSpan.Zero || previous.Duration <= TimeSpan.Zero)
         {
             return false;
         }

@@ -46,7 +46,7 @@ public sealed class PlayerRemoteService
     ];
     private readonly AppSettings _settings;
     private bool? _exactPlaybackSpeedCommandAvailable;
-    private string? _cachedArtworkUrl;
+    private string? _cachedArtworkPath;
     private byte[]? _cachedArtworkBytes;
     private EmbeddedArtworkCache? _embeddedArtworkCache;
     private string? _lastArtworkLogMessage;
@@ -1140,7 +1140,7 @@ public sealed class PlayerRemoteService
     {
         // A single-entry cache keyed by path only, so a file changed on disk at the same path
         // keeps returning the old bytes.
-        if (string.Equals(_cachedArtworkUrl, artworkPath, StringComparison.Ordinal) && _cachedArtworkBytes is not null)
+        if (string.Equals(_cachedArtworkPath, artworkPath, StringComparison.Ordinal) && _cachedArtworkBytes is not null)
         {
             return _cachedArtworkBytes;
         }
@@ -1155,7 +1155,7 @@ public sealed class PlayerRemoteService
             }
 
             _cachedArtworkBytes = File.ReadAllBytes(artworkPath);
-            _cachedArtworkUrl = artworkPath;
+            _cachedArtworkPath = artworkPath;
             LogArtworkResolution($"Player remote artwork selected: {artworkPath}");
             return _cachedArtworkBytes;
         }
