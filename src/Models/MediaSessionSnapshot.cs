@@ -28,7 +28,7 @@ public sealed record MediaSessionSnapshot(
 		SourceAppUserModelId: string.Empty,
 		SourceDisplayName: "No session",
 		Title: "No media session",
-		Artist: "Start playback in a media app that integrates with system quatanix.",
+		Artist: "Start playback in a media app that integrates with system media transport controls.",
 		Album: string.Empty,
 		ThumbnailBytes: null,
 		PlaybackStatus: GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed,
